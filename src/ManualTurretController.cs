@@ -180,6 +180,24 @@ public sealed partial class ManualTurretController : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// Plays FireSound at the block's world position when the block is loaded; otherwise inside the
+    /// local player's head.
+    /// </summary>
+    private void PlayShotSound()
+    {
+        if (string.IsNullOrEmpty(FireSound))
+        {
+            return;
+        }
+        if (TileEntity?.BlockTransform != null)
+        {
+            Audio.Manager.BroadcastPlayByLocalPlayer(TileEntity.BlockTransform.position + Origin.position, FireSound);
+            return;
+        }
+        Audio.Manager.PlayInsidePlayerHead(FireSound, -1, 0f, false, false);
+    }
+
     public bool IsCoolingDown()
     {
         return HeatCooldown > 0f;

@@ -382,6 +382,21 @@ public static partial class ManualTurretRuntime {
         }
     }
     /// <summary>
+    /// Ends the session through the local player's UI, as when the block is removed.
+    /// </summary>
+    public static void EndSession(TileEntityPoweredRangedTrap tileEntity) {
+        EndSession(tileEntity, GameManager.Instance?.World?.GetPrimaryPlayer()?.PlayerUI?.xui, true);
+    }
+    /// <summary>
+    /// Server-side release of the turret's session lock, whoever holds it, so a removed turret or a
+    /// dead user leaves no lock behind.
+    /// </summary>
+    public static void ForceReleaseServerSessionLock(TileEntityPoweredRangedTrap tileEntity) {
+        if (IsManual(tileEntity)) {
+            LockManager.Instance.UnlockServer(tileEntity);
+        }
+    }
+    /// <summary>
     /// Per-frame aiming and firing for the camera view; nothing happens without a UI player or a
     /// tile entity.
     /// </summary>
@@ -658,6 +673,7 @@ public static partial class ManualTurretRuntime {
     /// </summary>
     public static void SetActiveLocalTurret(TileEntityPoweredRangedTrap tileEntity) {
         activeLocalTurret = IsManual(tileEntity) ? tileEntity : null;
+        ManualTurretHudOverlay.SetActiveTurret(activeLocalTurret);
     }
     /// <summary>
     /// Does nothing unless the player shows some sign of being seated: the buff, the attached set

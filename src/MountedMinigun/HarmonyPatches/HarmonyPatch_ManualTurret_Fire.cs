@@ -242,6 +242,35 @@ namespace MountedMinigun.HarmonyPatches
         }
     }
 
+    [HarmonyPatch(typeof(LockManager), "LockGrantedLocal")]
+    internal static class LockManager_LockGrantedLocal_Patch
+    {
+        /// <summary>
+        /// A lock granted on a manual turret, asked for by RequestSessionLock, starts the local
+        /// player's session.
+        /// </summary>
+        private static void Postfix(ILockTarget target)
+        {
+            if (target is TileEntityPoweredRangedTrap tileEntity && ManualTurretRuntime.IsManual(tileEntity))
+            {
+                ManualTurretRuntime.BeginSessionFromLock(tileEntity, GameManager.Instance?.World?.GetPrimaryPlayer());
+            }
+        }
+    }
+
+    [HarmonyPatch(typeof(XUiC_PowerRangedTrapWindowGroup), "OnOpen")]
+    internal static class XUiC_PowerRangedTrapWindowGroup_OnOpen_Patch
+    {
+        /// <summary>
+        /// Opening the trap window on a manual turret starts a session through its camera preview;
+        /// BeginSession ignores other traps.
+        /// </summary>
+        private static void Postfix(XUiC_PowerRangedTrapWindowGroup __instance)
+        {
+            ManualTurretRuntime.BeginSession(__instance);
+        }
+    }
+
     [HarmonyPatch(typeof(XUiC_CameraWindow), "OnPreviewClicked")]
     internal static class XUiC_CameraWindow_OnPreviewClicked_Patch
     {
