@@ -181,21 +181,14 @@ public sealed partial class ManualTurretController : MonoBehaviour
     }
 
     /// <summary>
-    /// Plays FireSound at the block's world position when the block is loaded; otherwise inside the
-    /// local player's head.
+    /// Plays the configured FireSound for one shot.
     /// </summary>
     private void PlayShotSound()
     {
-        if (string.IsNullOrEmpty(FireSound))
+        if (!string.IsNullOrEmpty(FireSound))
         {
-            return;
+            PlayAtBlock(FireSound);
         }
-        if (TileEntity?.BlockTransform != null)
-        {
-            Audio.Manager.BroadcastPlayByLocalPlayer(TileEntity.BlockTransform.position + Origin.position, FireSound);
-            return;
-        }
-        Audio.Manager.PlayInsidePlayerHead(FireSound, -1, 0f, false, false);
     }
 
     public bool IsCoolingDown()
@@ -229,8 +222,15 @@ public sealed partial class ManualTurretController : MonoBehaviour
             return;
         }
         lastOverheatDenySoundTime = Time.time;
-        // Plays at the block's world position when the block is loaded; otherwise it plays only
-        // inside the local player's head.
+        PlayAtBlock(sound);
+    }
+
+    /// <summary>
+    /// Plays at the block's world position when the block is loaded; otherwise it plays only
+    /// inside the local player's head.
+    /// </summary>
+    private void PlayAtBlock(string sound)
+    {
         if (TileEntity?.BlockTransform != null)
         {
             Audio.Manager.BroadcastPlayByLocalPlayer(TileEntity.BlockTransform.position + Origin.position, sound);
