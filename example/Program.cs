@@ -36,6 +36,7 @@ quit";
     private static void Main()
     {
         GameHost.LoadMods(GameHost.LocateModsFolder());
+        Print();
         EntityPlayerLocal player = GameHost.NewGame();
         Console.WriteLine("Type 'help' for commands.");
         Print();
