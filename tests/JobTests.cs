@@ -54,6 +54,13 @@ public class JobTests : Game
     public void TrapWindowStartsTheSessionThroughThePreview()
     {
         TileEntityPoweredRangedTrap te = Place();
+        GameHost.OpenTrapWindow(At);
+        Input.GUIActions.Look.X = 30f;
+        GameHost.Step();
+        Input.GUIActions.Look.X = 0f;
+        Assert.True(IsOpen("powerrangedtrap"));
+        Assert.Equal(0f, te.CenteredYaw);
+        Player.PlayerUI.windowManager.Close("powerrangedtrap");
         Give("ammo556M193", 50);
         Do("loadammo");
         GameHost.OpenTrapWindow(At);

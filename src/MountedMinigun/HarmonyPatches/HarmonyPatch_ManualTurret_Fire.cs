@@ -449,13 +449,14 @@ namespace MountedMinigun.HarmonyPatches
     internal static class XUiC_CameraWindow_Update_Patch
     {
         /// <summary>
-        /// For manual turrets this prefix always returns false, so the vanilla Update never runs
-        /// while the window is open.
+        /// For manual turrets in the maximised "powercamera" group this prefix always returns
+        /// false, so the vanilla Update never runs while that view is open; other groups, such as
+        /// the trap window's preview, keep the vanilla Update.
         /// </summary>
         private static bool Prefix(XUiC_CameraWindow __instance, float _dt)
         {
             var tileEntity = __instance?.TileEntity as TileEntityPoweredRangedTrap;
-            if (tileEntity == null || !ManualTurretRuntime.IsManual(tileEntity))
+            if (tileEntity == null || !ManualTurretRuntime.IsManual(tileEntity) || __instance.windowGroup?.Id != "powercamera")
             {
                 return true;
             }
