@@ -124,7 +124,7 @@ public sealed class BlockManualTurret : BlockRanged
         bool canInteract = world.CanPlaceBlockAt(blockPos, persistentPlayerData);
         // Take is offered only on a block inside the local player's own land claim, and only when
         // TakeDelay is positive.
-        bool lockedBaseIsLand = world.IsMyLandProtectedBlock(blockPos, persistentPlayerData) && TakeDelay > 0f;
+        bool canTake = world.IsMyLandProtectedBlock(blockPos, persistentPlayerData) && TakeDelay > 0f;
         // CountAmmo receives null when the tile entity is of another type; unload is offered only
         // when it reports at least one round.
         bool hasAmmo = ManualTurretRuntime.CountAmmo(world.GetTileEntity(blockPos) as TileEntityPoweredRangedTrap) > 0;
@@ -134,7 +134,7 @@ public sealed class BlockManualTurret : BlockRanged
         // For example, with placing rights and zero rounds loaded, use and load are enabled but
         // unload is not.
         manualCommands[2].enabled = canInteract & hasAmmo;
-        manualCommands[3].enabled = lockedBaseIsLand;
+        manualCommands[3].enabled = canTake;
         return manualCommands;
     }
 
@@ -272,7 +272,7 @@ public sealed class BlockManualTurret : BlockRanged
             return 0;
         }
 
-        bool hasM193 = false;
+        bool foundMatchingAmmo = false;
         int loaded = 0;
         List<ItemStack> playerStacks = inventory.GetAllItemStacks();
         for (int i = 0; i < playerStacks.Count; i++)
@@ -287,7 +287,7 @@ public sealed class BlockManualTurret : BlockRanged
 
             // This flag records that some matching stack was found, even if none of it fit. It
             // decides between the "slots full" and "no ammo" tooltips.
-            hasM193 = true;
+            foundMatchingAmmo = true;
             // Stacking a clone into the turret leaves the player's stack untouched, so only the
             // amount actually accepted is removed from the inventory.
             ItemStack working = stack.Clone();
@@ -316,8 +316,8 @@ public sealed class BlockManualTurret : BlockRanged
         {
             // The denied sound plays only when no matching ammo was found, not when the slots were
             // full.
-            GameManager.ShowTooltip(player, Localization.Get(hasM193 ? "ttMinigunAmmoSlotsFull" : "ttMinigunNoAmmoToLoad"), string.Empty, "ui_denied");
-            if (!hasM193)
+            GameManager.ShowTooltip(player, Localization.Get(foundMatchingAmmo ? "ttMinigunAmmoSlotsFull" : "ttMinigunNoAmmoToLoad"), string.Empty, "ui_denied");
+            if (!foundMatchingAmmo)
             {
                 Audio.Manager.PlayInsidePlayerHead("ui_denied", -1, 0f, false, false);
             }

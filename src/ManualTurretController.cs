@@ -658,8 +658,8 @@ public sealed partial class ManualTurretController : MonoBehaviour
         float health = (maxDamage - TileEntity.blockValue.damage) / maxDamage;
         // At or below 0.2 health the damage layer weight is 1 - 5 × health, so 0.1 health gives
         // 0.5 and 0 health gives 1; above 0.2 health it is 0.
-        float flash = health <= ShotVisualWindow ? 1f - (health * 5f) : 0f;
-        damageAnimator.SetLayerWeight(1, flash);
+        float damageWeight = health <= ShotVisualWindow ? 1f - (health * 5f) : 0f;
+        damageAnimator.SetLayerWeight(1, damageWeight);
     }
 
     private void UpdateBaseRotation()

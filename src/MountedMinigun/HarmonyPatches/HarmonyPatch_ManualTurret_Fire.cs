@@ -382,9 +382,9 @@ namespace MountedMinigun.HarmonyPatches
 
             // The cone is given a white colour with zero alpha and then activated alongside the
             // laser.
-            Color nightVisionCamera = Color.white;
-            nightVisionCamera.a = 0f;
-            powerCamera.SetConeColor(nightVisionCamera);
+            Color coneColor = Color.white;
+            coneColor.a = 0f;
+            powerCamera.SetConeColor(coneColor);
             powerCamera.SetConeActive(true);
             powerCamera.SetLaserActive(true);
             // Both the camera component and the tile entity are marked as accessed by this player,
