@@ -255,7 +255,7 @@ public sealed class BlockManualTurret : BlockRanged
         // Because && binds tighter than ||, loading is refused either when a different,
         // still-existing player holds the session, or whenever the tile entity is locked,
         // regardless of who is using it.
-        if (activeUser != -1
+        if (activeUser != ManualTurretRuntime.NoUser
             && activeUser != player.entityId
             && GameManager.Instance?.World?.GetEntity(activeUser) is EntityPlayer
             || tileEntity.IsLocked)
@@ -424,7 +424,7 @@ public sealed class BlockManualTurret : BlockRanged
         int activeUser = ManualTurretRuntime.GetCurrentUserEntityId(tileEntity);
         // Unlike loading, a locked tile entity does not block unloading; only another existing
         // player holding the session does.
-        if (activeUser != -1 && activeUser != player.entityId && GameManager.Instance?.World?.GetEntity(activeUser) is EntityPlayer)
+        if (activeUser != ManualTurretRuntime.NoUser && activeUser != player.entityId && GameManager.Instance?.World?.GetEntity(activeUser) is EntityPlayer)
         {
             GameManager.ShowTooltip(player, Localization.Get("ttCantPickupInUse"), string.Empty, "ui_denied");
             Audio.Manager.PlayInsidePlayerHead("ui_denied", -1, 0f, false, false);

@@ -293,8 +293,8 @@ public sealed partial class ManualTurretController : MonoBehaviour
         {
             Audio.Manager.BroadcastStop(TileEntity.ToWorldPos().ToVector3(), sound);
         }
-        int userEntityId = TileEntity != null ? ManualTurretRuntime.GetCurrentUserEntityId(TileEntity) : -1;
-        if (userEntityId != -1)
+        int userEntityId = TileEntity != null ? ManualTurretRuntime.GetCurrentUserEntityId(TileEntity) : ManualTurretRuntime.NoUser;
+        if (userEntityId != ManualTurretRuntime.NoUser)
         {
             Audio.Manager.BroadcastStop(userEntityId, sound);
         }

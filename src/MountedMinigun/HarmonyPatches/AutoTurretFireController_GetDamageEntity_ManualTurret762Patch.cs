@@ -12,7 +12,7 @@ namespace MountedMinigun.HarmonyPatches {
     [HarmonyPatch(typeof(AutoTurretFireController), "GetDamageEntity")]
     internal static class AutoTurretFireController_GetDamageEntity_ManualTurret762Patch {
         private const string EntityDamageProfile = "EntityDamage";
-        private const string BlockDamageProfile = "BlockDamage";
+        internal const string BlockDamageProfile = "BlockDamage";
 
         /// <summary>
         /// Worked example: ball ammo, entity kind, base 47, property Minigun762BallEntityDamage 60.
@@ -113,7 +113,7 @@ namespace MountedMinigun.HarmonyPatches {
         private static void Postfix(AutoTurretFireController __instance, ItemValue _itemValue,
             BlockValue _blockValue, ref float __result) {
             if (!AutoTurretFireController_GetDamageEntity_ManualTurret762Patch.TryGetManual762Profile(
-                __instance?.TileEntity, _itemValue, "BlockDamage", out float targetDamage, out float nativeBaseDamage)) {
+                __instance?.TileEntity, _itemValue, AutoTurretFireController_GetDamageEntity_ManualTurret762Patch.BlockDamageProfile, out float targetDamage, out float nativeBaseDamage)) {
                 return;
             }
 

@@ -128,9 +128,8 @@ namespace MountedMinigun.HarmonyPatches
             }
 
             var blockValue = context.BlockValue;
-            // The generic load command is recognised only by its text, so renaming that command in
-            // the block would stop the submenu from opening.
-            return blockValue.Block is BlockManualTurret && context.Commands[commandIndex].text == "loadammo";
+            // The generic load command is recognised by its command text.
+            return blockValue.Block is BlockManualTurret && context.Commands[commandIndex].text == BlockManualTurret.LoadAmmoCommand;
         }
 
         private static string ResolveItemIcon(string itemName)
@@ -224,11 +223,11 @@ namespace MountedMinigun.HarmonyPatches
             // Any index other than the two defined entries does nothing.
             if (commandIndex == CommandLoad556)
             {
-                command = "loadammo556";
+                command = BlockManualTurret.LoadAmmo556Command;
             }
             else if (commandIndex == CommandLoad762)
             {
-                command = "loadammo762";
+                command = BlockManualTurret.LoadAmmo762Command;
             }
             else
             {
