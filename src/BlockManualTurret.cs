@@ -463,8 +463,7 @@ public sealed class BlockManualTurret : BlockRanged
 
         // A fresh array of the same length replaces the old one, so the slot count is kept while
         // every slot is emptied.
-        ItemStack[] emptySlots = ItemStack.CreateArray(ammoSlots.Length);
-        tileEntity.ItemSlots = emptySlots;
+        tileEntity.ItemSlots = ItemStack.CreateArray(ammoSlots.Length);
         tileEntity.SetSendSlots();
         // Unloading also clears the tile entity's lock.
         tileEntity.IsLocked = false;

@@ -654,7 +654,7 @@ public sealed partial class ManualTurretController : MonoBehaviour
             return;
         }
         // The 1 floor on MaxDamage avoids dividing by zero.
-        float maxDamage = Mathf.Max(1f, (float)TileEntity.blockValue.Block.MaxDamage);
+        float maxDamage = Mathf.Max(1f, TileEntity.blockValue.Block.MaxDamage);
         float health = (maxDamage - TileEntity.blockValue.damage) / maxDamage;
         // At or below 0.2 health the damage layer weight is 1 - 5 × health, so 0.1 health gives
         // 0.5 and 0 health gives 1; above 0.2 health it is 0.

@@ -88,8 +88,6 @@ public sealed class ManualTurretHudOverlay : MonoBehaviour {
 
         // A missing property means true, so labels are shown unless the block turns them off.
         bool showLabels = !props.Values.ContainsKey("DisplayHudShowLabels") || props.GetBool("DisplayHudShowLabels");
-        string ammoText = cachedAmmoText;
-        float heat = cachedHeat;
         Rect rect = ResolveDisplayRect(turret, width, fontSize);
 
         // A lower depth draws this GUI above other OnGUI scripts.
@@ -105,11 +103,11 @@ public sealed class ManualTurretHudOverlay : MonoBehaviour {
         if (drawDigitGlow) {
             // Draw order matters: the glow copies at ±2 px go first, then the shadow, then the
             // main digits on top.
-            GUI.Label(Offset(rect, -2f, 0f), ammoText, digitGlowStyle);
-            GUI.Label(Offset(rect, 2f, 0f), ammoText, digitGlowStyle);
+            GUI.Label(Offset(rect, -2f, 0f), cachedAmmoText, digitGlowStyle);
+            GUI.Label(Offset(rect, 2f, 0f), cachedAmmoText, digitGlowStyle);
         }
-        GUI.Label(Offset(rect, 2f, 2f), ammoText, digitShadowStyle);
-        GUI.Label(rect, ammoText, digitStyle);
+        GUI.Label(Offset(rect, 2f, 2f), cachedAmmoText, digitShadowStyle);
+        GUI.Label(rect, cachedAmmoText, digitStyle);
 
         bool drawHeatStrip = !props.Values.ContainsKey("DisplayHudShowHeatStrip") || props.GetBool("DisplayHudShowHeatStrip");
         if (drawHeatStrip) {
@@ -127,7 +125,7 @@ public sealed class ManualTurretHudOverlay : MonoBehaviour {
             if (showLabels) {
                 DrawLabel(new Rect(stripX, stripY + stripHeight + 1f, stripWidth, labelFontSize + 2f), heatLabel, TextAnchor.UpperCenter);
             }
-            DrawHeatSegments(stripX, stripY, stripWidth, stripHeight, heat, segments);
+            DrawHeatSegments(stripX, stripY, stripWidth, stripHeight, cachedHeat, segments);
         }
     }
 

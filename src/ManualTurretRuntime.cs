@@ -196,13 +196,12 @@ public static partial class ManualTurretRuntime {
 
         // Already locked locally or already seated: no new request is sent, so repeated use does
         // not lock twice.
-        ILockTarget lockTarget = tileEntity;
-        if (LockManager.Instance.IsLockedByLocalPlayer(lockTarget)
+        if (LockManager.Instance.IsLockedByLocalPlayer(tileEntity)
             || (currentUserEntityId == player.entityId && manualTurretAttachedPlayerIds.Contains(player.entityId))) {
             return true;
         }
 
-        return RequestNativeSessionLock(lockTarget);
+        return RequestNativeSessionLock(tileEntity);
     }
     /// <summary>
     /// Invokes the reflected method with a null context and 0 for the ushort. Exceptions thrown
@@ -246,8 +245,7 @@ public static partial class ManualTurretRuntime {
     /// Releases only when the local player holds the lock on this exact tile entity.
     /// </summary>
     public static void ReleaseLocalSessionLock(TileEntityPoweredRangedTrap tileEntity) {
-        ILockTarget lockTarget = tileEntity;
-        if (!IsManual(tileEntity) || !LockManager.Instance.IsLockedByLocalPlayer(lockTarget)) {
+        if (!IsManual(tileEntity) || !LockManager.Instance.IsLockedByLocalPlayer(tileEntity)) {
             return;
         }
 
@@ -409,9 +407,9 @@ public static partial class ManualTurretRuntime {
         // The property is clamped to 0.05–2, and the multiplier falls back to 0.5 when the
         // property is absent.
         float sensitivityMultiplier = properties.Values.ContainsKey("MountedAimSensitivityMultiplier")
-            ? UnityEngine.Mathf.Clamp(properties.GetFloat("MountedAimSensitivityMultiplier"), 0.05f, 2f)
+            ? Mathf.Clamp(properties.GetFloat("MountedAimSensitivityMultiplier"), 0.05f, 2f)
             : 0.5f;
-        UnityEngine.Vector2 sensitivity = xui.playerUI.entityPlayer.MoveController.GetCameraInputSensitivity() * sensitivityMultiplier;
+        Vector2 sensitivity = xui.playerUI.entityPlayer.MoveController.GetCameraInputSensitivity() * sensitivityMultiplier;
         bool gamepad = Platform.PlatformManager.NativePlatform.Input.CurrentInputStyle == Platform.PlayerInputManager.InputStyle.Gamepad;
         float inputX;
         float inputY;
@@ -429,8 +427,8 @@ public static partial class ManualTurretRuntime {
         inputY *= sensitivity.y * (invertLook ? 1f : -1f);
         // Each limit is half of its range, with a floor of 1 degree. For example, YawRange 90
         // gives ±45, and PitchRange 2 or less still gives 1.
-        float yawLimit = UnityEngine.Mathf.Max(1f, properties.GetFloat("YawRange") * 0.5f);
-        float pitchLimit = UnityEngine.Mathf.Max(1f, properties.GetFloat("PitchRange") * 0.5f);
+        float yawLimit = Mathf.Max(1f, properties.GetFloat("YawRange") * 0.5f);
+        float pitchLimit = Mathf.Max(1f, properties.GetFloat("PitchRange") * 0.5f);
         float pitchDownLimit = properties.Values.ContainsKey("MountedPitchDownLimit")
             ? properties.GetFloat("MountedPitchDownLimit")
             : 22.5f;
@@ -441,11 +439,11 @@ public static partial class ManualTurretRuntime {
         // Pitch runs from -MountedPitchDownLimit (default 22.5) up to the smaller of half
         // PitchRange and MountedPitchUpLimit. For example, PitchRange 60 with an up limit of 20
         // caps upward pitch at 20.
-        tileEntity.CenteredYaw = UnityEngine.Mathf.Clamp(tileEntity.CenteredYaw + inputX, -yawLimit, yawLimit);
-        tileEntity.CenteredPitch = UnityEngine.Mathf.Clamp(
+        tileEntity.CenteredYaw = Mathf.Clamp(tileEntity.CenteredYaw + inputX, -yawLimit, yawLimit);
+        tileEntity.CenteredPitch = Mathf.Clamp(
             tileEntity.CenteredPitch + inputY,
             -pitchDownLimit,
-            UnityEngine.Mathf.Min(pitchLimit, pitchUpLimit));
+            Mathf.Min(pitchLimit, pitchUpLimit));
 
         // Fire state is sent every frame: held while either Submit or Primary is pressed.
         if (autoTurretController != null) {
@@ -769,14 +767,14 @@ public static partial class ManualTurretRuntime {
         IKController.Target rightHand = new IKController.Target {
             avatarGoal = AvatarIKGoal.RightHand,
             transform = GameUtils.FindDeepChild(controller.transform, "ik_right_hand"),
-            position = UnityEngine.Vector3.zero,
-            rotation = UnityEngine.Vector3.zero
+            position = Vector3.zero,
+            rotation = Vector3.zero
         };
         IKController.Target leftHand = new IKController.Target {
             avatarGoal = AvatarIKGoal.LeftHand,
             transform = GameUtils.FindDeepChild(controller.transform, "ik_left_hand"),
-            position = UnityEngine.Vector3.zero,
-            rotation = UnityEngine.Vector3.zero
+            position = Vector3.zero,
+            rotation = Vector3.zero
         };
         targets.Add(rightHand);
         targets.Add(leftHand);

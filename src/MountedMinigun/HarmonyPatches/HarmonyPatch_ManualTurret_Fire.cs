@@ -13,7 +13,6 @@
 using System;
 using System.Collections;
 using HarmonyLib;
-using MountedMinigun;
 using UnityEngine;
 
 namespace MountedMinigun.HarmonyPatches
@@ -599,7 +598,7 @@ namespace MountedMinigun.HarmonyPatches
             }
         }
 
-        private static System.Collections.IEnumerator CloseTrapWindowNextFrame(XUi xui)
+        private static IEnumerator CloseTrapWindowNextFrame(XUi xui)
         {
             yield return null;
             xui.playerUI.windowManager.Close("powerrangedtrap");
